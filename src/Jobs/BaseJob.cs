@@ -9,18 +9,12 @@ using Quartz;
 using Torritix.Remediation.Agent.Common.Utilities;
 using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
 using Torritix.Remediation.Agent.Common.DataModels;
-using Torritix.Remediation.Skills.Domain.Model.ResponseModel;
 using Torritix.Remediation.SQLiteWrapper;
 using Torritix.Remediation.SQLiteWrapper.Interfaces;
-using Torritix.Remediation.Skills.Rest.Model.ConfigTable;
-using Torritix.Remediation.Skills.Rest.Model;
 using Torritix.Remediation.Agent.Common;
 using static Torritix.Remediation.Agent.Plugin.ProblemIdentification.ScriptDownloadWorkUnit;
-using Torritix.Remediation.Skills.Rest.Model.ResponseModel.Base;
 using Torritix.Remediation.Agent.Plugin.ProblemIdentification.RestDataModel;
-using Torritix.Remediation.Skills.Domain.Model.RequestModel;
 using Torritix.Remediation.Agent.Common.RestProvider;
-using Torritix.Remediation.Skills.Rest;
 using Torritix.Client.Framework.Common.FileSystem;
 
 namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs

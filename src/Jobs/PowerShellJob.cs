@@ -1,9 +1,7 @@
 namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
 {
     using Common.DataModels;
-    using Common.Helpers;
     using Common.Interfaces;
-    using Common.Reporting;
     using Torritix.Client.Framework.Interfaces;
     using Torritix.Remediation.Agent.Common;
     using Torritix.Remediation.Agent.Plugin.ProblemIdentification.RestDataModel;
@@ -379,7 +377,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             JobExecutionCompletionProcessor(context, cancellationToken);
 
             string scriptName = fileId + "." + fileType;
-            string filepath = PowerShellFolderPath + "\\" + scriptName;
+            string filepath = Path.Combine(PowerShellFolderPath, scriptName);
 
             // Delete the file after script is executed
             if (FileUtility.Exists(filepath))
@@ -407,7 +405,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                 string ruleId = context.JobDetail.JobDataMap.Get("RuleId").ToString();
                 string fileType = context.JobDetail.JobDataMap.Get("Type").ToString().ToLower() == "powershell" ? Common.Resources.PowerShellExtension : PowerShellJob.DefaultFileType;
                 string scriptName = fileId + "." + fileType;
-                string filepath = PowerShellFolderPath + @"\" + scriptName;
+                string filepath = Path.Combine(PowerShellFolderPath, scriptName);
                 if (@continue)
                 {
                     // Job execution is completed

@@ -1,5 +1,4 @@
 using Torritix.Remediation.Agent.Common.DataModels;
-using Torritix.Remediation.Skills.Domain.Model.RequestModel;
 using SQLite;
 using System;
 
