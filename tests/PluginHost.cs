@@ -79,6 +79,9 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             _running = false;
             Plugin.OnStopPlugin();
+            // The plugin does not wait for the shutdown; the next plugin of this process must not
+            // get the scheduler that is still shutting down.
+            WaitFor(() => new StdSchedulerFactory().GetAllSchedulers().Result.Count == 0);
         }
 
         public void Rules(params RemediationRule[] rules) => Plugin.OnNewRulesReceived(rules.ToList()).Wait();
