@@ -92,7 +92,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         }
 
         [Fact]
-        public void ASecondDailyRunOnTheSameDayOrWeeklyRunInTheSameWeek_IsRefused()
+        public async Task ASecondDailyRunOnTheSameDayOrWeeklyRunInTheSameWeek_IsRefused()
         {
             using (var host = new PluginHost())
             {
@@ -102,8 +102,8 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Seed(2, RemediationRuleStatus.RulePassed, DateTime.Today);
                 host.Rules(PluginHost.Rule(1, Midnight), PluginHost.Rule(2, $"0 0 0 ? * {(int)DateTime.Now.DayOfWeek + 1}", frequency: Frequency.Weekly));
 
-                host.Scheduler.TriggerJob(new JobKey("PowerShellJob1", "group1")).Wait();
-                host.Scheduler.TriggerJob(new JobKey("PowerShellJob2", "group1")).Wait();
+                await host.Scheduler.TriggerJob(new JobKey("PowerShellJob1", "group1"));
+                await host.Scheduler.TriggerJob(new JobKey("PowerShellJob2", "group1"));
 
                 PluginHost.WaitFor(() => host.ServerOutput.Contains("details post RuleId=1") && host.ServerOutput.Contains("details post RuleId=2"));
                 Assert.Contains("details post RuleId=1 IncidentId= Status=0", host.ServerOutput);
@@ -152,13 +152,13 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         }
 
         [Fact]
-        public void Listeners_LogAJobWithoutARuleIdAndLetItRun()
+        public async Task Listeners_LogAJobWithoutARuleIdAndLetItRun()
         {
             using (var host = new PluginHost())
             {
                 host.Rules(PluginHost.Rule(1, "0 59 23 * * ?"));
 
-                host.Scheduler.ScheduleJob(JobBuilder.Create<NoRuleIdJob>().WithIdentity("NoRuleId", "group1").Build(), TriggerBuilder.Create().StartNow().Build()).Wait();
+                await host.Scheduler.ScheduleJob(JobBuilder.Create<NoRuleIdJob>().WithIdentity("NoRuleId", "group1").Build(), TriggerBuilder.Create().StartNow().Build());
 
                 PluginHost.WaitFor(() => NoRuleIdJob.Runs > 0 && host.Log.Contains("JobMonitor JobWasExecuted - exception occurred"));
                 Assert.Contains("SchedulerListener JobAdded - exception occurred", host.Log);

@@ -16,14 +16,11 @@ namespace Torritix.Remediation.Agent.StandIns
     /// </summary>
     public sealed class StandInRemediationServer : IDisposable
     {
-        /// <summary>Serves a script by its id, GET with <c>Id</c>.</summary>
-        public const string ScriptPath = "/api/problemidentification/scripts";
-
-        /// <summary>Creates a problem (incident), POST.</summary>
-        public const string ProblemPath = "/api/problemidentification/problems";
-
-        /// <summary>Takes a rule's trigger details, POST.</summary>
-        public const string RuleTriggerPath = "/api/problemidentification/ruletriggers";
+        // The server's routes: a script by its id (GET with Id), a new problem (POST), a rule's
+        // trigger details (POST).
+        private const string ScriptPath = "/api/problemidentification/scripts";
+        private const string ProblemPath = "/api/problemidentification/problems";
+        private const string RuleTriggerPath = "/api/problemidentification/ruletriggers";
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _scriptsFolder;
