@@ -15,8 +15,6 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
     /// </summary>
     public class JobTests
     {
-        private const string Midnight = "0 0 0 * * ?";
-        private const string LateEvening = "0 59 23 * * ?";
 
         [Fact]
         public void Load_GivesThePluginInfo()
@@ -39,7 +37,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             {
                 Assert.True(Directory.Exists(host.PowerShellFolder));
                 Assert.True(File.Exists(host.DbPath));
-                Assert.True(File.Exists(host.DbPath.Replace("_cache.sqlite", "_cache_backup.sqlite")));
+                Assert.True(File.Exists(host.BackupPath));
                 Assert.Empty(host.Rows());
                 Assert.True(host.Scheduler.IsStarted);
             }
@@ -75,7 +73,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             {
                 host.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today);
 
-                host.Rules(PluginHost.Rule(1, LateEvening), PluginHost.Rule(2, LateEvening, enabled: false), PluginHost.Rule(3, LateEvening, type: "Python"));
+                host.Rules(PluginHost.Rule(1, PluginHost.LateEvening), PluginHost.Rule(2, PluginHost.LateEvening, enabled: false), PluginHost.Rule(3, PluginHost.LateEvening, type: "Python"));
 
                 Assert.Equal(new[] { 1, 2, 3 }, host.Rows().Select(r => r.RuleId).OrderBy(id => id));
                 Assert.Equal(RemediationRuleStatus.RulePassed, host.Row(1).RuleStatus);
@@ -87,7 +85,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 Assert.NotNull(host.Scheduler.ListenerManager.GetJobListener("PowerShellJobListener"));
                 Assert.Contains(host.Scheduler.ListenerManager.GetSchedulerListeners(), l => l is SchedulerListener);
 
-                host.Rules(PluginHost.Rule(4, LateEvening));
+                host.Rules(PluginHost.Rule(4, PluginHost.LateEvening));
 
                 Assert.Null(host.Job(1));
                 Assert.NotNull(host.Job(4));
@@ -101,7 +99,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             {
                 host.Script("Script1", "Write-Output 'all good'; exit 0");
 
-                host.Rules(PluginHost.Rule(1, Midnight));
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight));
 
                 PluginHost.WaitFor(() => host.Row(1).RuleStatus == RemediationRuleStatus.RuleNotifiedToServer);
                 PluginHost.WaitFor(() => Directory.GetFiles(host.PowerShellFolder).Length == 0);
@@ -119,7 +117,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Script("Script1", "exit 0");
                 host.Script("Script2", "Write-Output 'service stopped'; exit 1");
 
-                host.Rules(PluginHost.Rule(1, Midnight), PluginHost.Rule(2, Midnight));
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight), PluginHost.Rule(2, PluginHost.Midnight));
 
                 PluginHost.WaitFor(() => host.Rows().All(r => r.RuleStatus == RemediationRuleStatus.RuleNotifiedToServer));
                 Assert.Equal("1", host.Row(2).IncidentId);
@@ -136,9 +134,9 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Policy("{\"enabled\": true, \"RandomizeIntervalMinutes\": 5}");
+                host.Policy(PluginHost.FiveMinutePolicy);
                 host.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today);
-                host.Rules(PluginHost.Rule(1, Midnight));
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight));
                 Assert.False(host.CatchUpPlanned(1));
 
                 host.Plugin.ReceivePowerStateNotification(PowerStateNotificationType.Suspending);
@@ -161,7 +159,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 Assert.False(host.Plugin.ReinitializeDatabase());
 
                 host.Start();
-                host.Rules(PluginHost.Rule(1, LateEvening), PluginHost.Rule(2, LateEvening));
+                host.Rules(PluginHost.Rule(1, PluginHost.LateEvening), PluginHost.Rule(2, PluginHost.LateEvening));
 
                 Assert.True(host.Plugin.ReinitializeDatabase());
                 Assert.Empty(host.Rows());
@@ -173,7 +171,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Rules(PluginHost.Rule(1, LateEvening));
+                host.Rules(PluginHost.Rule(1, PluginHost.LateEvening));
 
                 host.Stop();
 

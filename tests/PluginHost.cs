@@ -58,10 +58,20 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             }
         }
 
+        /// <summary>Daily at 00:00: over for today once the host has started.</summary>
+        public const string Midnight = "0 0 0 * * ?";
+
+        /// <summary>Daily at 23:59: never over while a test runs.</summary>
+        public const string LateEvening = "0 59 23 * * ?";
+
+        /// <summary>An enabled policy that randomizes by up to 5 minutes.</summary>
+        public const string FiveMinutePolicy = "{\"enabled\": true, \"RandomizeIntervalMinutes\": 5}";
+
         public string DataDirectory { get; }
         public string ScriptsFolder { get; }
         public string PowerShellFolder => Path.Combine(DataDirectory, "PowerShell");
         public string DbPath => Path.Combine(DataDirectory, "ProblemIdentification", "problemIdentification_cache.sqlite");
+        public string BackupPath => Path.Combine(DataDirectory, "ProblemIdentification", "problemIdentification_cache_backup.sqlite");
         public ProblemIdentificationPlugin Plugin { get; }
         public IScheduler Scheduler { get; private set; }
         public string Log => Read(_log, _logText);

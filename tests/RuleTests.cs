@@ -20,9 +20,6 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
     /// </summary>
     public class RuleTests
     {
-        private const string Midnight = "0 0 0 * * ?";
-        private const string FiveMinutes = "{\"enabled\": true, \"RandomizeIntervalMinutes\": 5}";
-
         [Fact]
         public void Randomization_CarriesMinutesAndHoursIntoTheNextDate_AndAWildcardDateOverflowLeavesOnlyThatJobUnscheduled()
         {
@@ -31,13 +28,13 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Policy("{\"enabled\": true, \"RandomizeIntervalMinutes\": 1440}");
                 var planned = DateTime.Today.AddDays(5).AddHours(23).AddMinutes(59);
 
-                host.Rules(PluginHost.Rule(1, PluginHost.Once(planned), Occurrence.Once, Frequency.None), PluginHost.Rule(2, "0 59 23 * * ?"));
+                host.Rules(PluginHost.Rule(1, PluginHost.Once(planned), Occurrence.Once, Frequency.None), PluginHost.Rule(2, PluginHost.LateEvening));
 
                 var fields = host.Job(1).JobDataMap.GetString("Schedule").Split(' ').Select(f => int.TryParse(f, out var n) ? n : 0).ToArray();
                 var randomized = new DateTime(fields[6], fields[4], fields[3], fields[2], fields[1], 0);
                 Assert.InRange((randomized - planned).TotalMinutes, 0, 1440);
                 // Only a random offset of 0 keeps the wildcard rule within its day.
-                Assert.True(host.Job(2) == null || host.Job(2).JobDataMap.GetString("Schedule") == "0 59 23 * * ?");
+                Assert.True(host.Job(2) == null || host.Job(2).JobDataMap.GetString("Schedule") == PluginHost.LateEvening);
             }
         }
 
@@ -48,7 +45,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             {
                 var today = (int)DateTime.Now.DayOfWeek + 1;
                 var weeklyToday = $"0 0 0 ? * {today}";
-                host.Policy(FiveMinutes);
+                host.Policy(PluginHost.FiveMinutePolicy);
                 host.Seed(2, RemediationRuleStatus.RulePassed, DateTime.Today);
                 host.Seed(3, RemediationRuleStatus.RulePassed, DateTime.Today.AddDays(-1));
                 host.Seed(4, RemediationRuleStatus.RuleNotRun, DateTime.Today);
@@ -56,10 +53,10 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Seed(6, RemediationRuleStatus.RuleFailedIncidentCreated, DateTime.Today.AddDays(-7));
 
                 host.Rules(
-                    PluginHost.Rule(1, Midnight),
-                    PluginHost.Rule(2, Midnight),
-                    PluginHost.Rule(3, Midnight),
-                    PluginHost.Rule(4, Midnight),
+                    PluginHost.Rule(1, PluginHost.Midnight),
+                    PluginHost.Rule(2, PluginHost.Midnight),
+                    PluginHost.Rule(3, PluginHost.Midnight),
+                    PluginHost.Rule(4, PluginHost.Midnight),
                     PluginHost.Rule(5, weeklyToday, frequency: Frequency.Weekly),
                     PluginHost.Rule(6, weeklyToday, frequency: Frequency.Weekly),
                     PluginHost.Rule(7, $"0 0 0 ? * {today % 7 + 1}", frequency: Frequency.Weekly));
@@ -100,7 +97,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Script("Script2", "exit 1");
                 host.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today);
                 host.Seed(2, RemediationRuleStatus.RulePassed, DateTime.Today);
-                host.Rules(PluginHost.Rule(1, Midnight), PluginHost.Rule(2, $"0 0 0 ? * {(int)DateTime.Now.DayOfWeek + 1}", frequency: Frequency.Weekly));
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight), PluginHost.Rule(2, $"0 0 0 ? * {(int)DateTime.Now.DayOfWeek + 1}", frequency: Frequency.Weekly));
 
                 await host.Scheduler.TriggerJob(new JobKey("PowerShellJob1", "group1"));
                 await host.Scheduler.TriggerJob(new JobKey("PowerShellJob2", "group1"));
@@ -117,7 +114,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Policy(FiveMinutes);
+                host.Policy(PluginHost.FiveMinutePolicy);
                 host.Policy("{\"enabled\": false, \"RandomizeIntervalMinutes\": 60}");
                 host.Policy(string.Empty);
 
@@ -134,7 +131,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
             {
                 host.Script("Script2", string.Empty);
 
-                host.Rules(PluginHost.Rule(1, Midnight), PluginHost.Rule(2, Midnight));
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight), PluginHost.Rule(2, PluginHost.Midnight));
 
                 PluginHost.WaitFor(() => host.Log.Contains("ScriptDownloadWorkUnit failed") && host.Log.Contains("ScriptDownloadWorkUnit aborted"));
                 Assert.Contains("Unable to download script from server for rule 1", host.Log);
@@ -156,7 +153,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             using (var host = new PluginHost())
             {
-                host.Rules(PluginHost.Rule(1, "0 59 23 * * ?"));
+                host.Rules(PluginHost.Rule(1, PluginHost.LateEvening));
 
                 await host.Scheduler.ScheduleJob(JobBuilder.Create<NoRuleIdJob>().WithIdentity("NoRuleId", "group1").Build(), TriggerBuilder.Create().StartNow().Build());
 
@@ -171,7 +168,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             using (var first = new PluginHost())
             {
-                var backup = first.DbPath.Replace("_cache.sqlite", "_cache_backup.sqlite");
+                var backup = first.BackupPath;
                 first.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today);
                 first.Stop();
                 File.Copy(first.DbPath, backup, true);
