@@ -125,11 +125,11 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
             // scheduler is shut down.
             _tokenSource?.Cancel();
             if (_tokenSource!=null)
-                StopScheduler(_tokenSource.Token);
+                StopScheduler(CancellationToken.None);
             ScriptDownloadProcessor.ClearQueue();
             ProblemCreationProcessor.ClearQueue();
             RuleDetailsUploadProcessor.ClearQueue();
-            _problemIdentificationCacheDbMgr.CloseDb();
+            _problemIdentificationCacheDbMgr?.CloseDb();
             _tokenSource.Dispose();
             _log.Info("Stopped.");
         }
@@ -719,7 +719,8 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
 
         private void StopScheduler(CancellationToken cancellationToken)
         {
-            _scheduler?.Shutdown(cancellationToken);
+            // Waits for running jobs, since the database is closed after the scheduler stops.
+            _scheduler?.Shutdown(true, cancellationToken).GetAwaiter().GetResult();
         }
 
         private void AddListenerToQuartzScheduler()
@@ -776,8 +777,8 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 var newMin = randomizeInc % 60;
 
                 newHourValue = newHourValue + deltaHour;
-                // An hour past 23 rolls into the next calendar day. This needs fields 3, 4 and 6
-                // to hold a numeric day, month and year; with a wildcard the date parse throws.
+                // An hour past 23 rolls into the next calendar day: the next date for a numeric
+                // day, month and year, else the next day of the week.
                 if (newHourValue > 23)
                 {
                     newHourValue = HandleRandomizedOverflowDays(newHourValue, fields);
@@ -824,15 +825,17 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
         {
             try
             {
-                var today = DateTime.Now.Date;
+                // The current minute at second 0 is already gone, so the run starts from the next
+                // minute.
+                var nextMinute = DateTime.Now.AddMinutes(1);
                 // Template cron expression "second minute hour day month ? year" for a one-shot
-                // run today. It is filled with the current time and then randomized forward.
+                // run. It is filled with the next minute and then randomized forward.
                 string[] fields = "0 0 0 * * ? *".Split(" ".ToCharArray());
-                fields[1] = DateTime.Now.Minute.ToString();
-                fields[2] = DateTime.Now.Hour.ToString();
-                fields[3] = today.Day.ToString();
-                fields[4] = today.Month.ToString();
-                fields[6] = today.Year.ToString();
+                fields[1] = nextMinute.Minute.ToString();
+                fields[2] = nextMinute.Hour.ToString();
+                fields[3] = nextMinute.Day.ToString();
+                fields[4] = nextMinute.Month.ToString();
+                fields[6] = nextMinute.Year.ToString();
 
                 var cronExpressionNow = string.Join(" ", fields);
                 _log.Trace($"For rule{powerShellRule.Rule.Id} cron expression with current date and time before Randomize {cronExpressionNow}");
@@ -1060,14 +1063,14 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
             bool isWeekly = false;
             var result = "";
             string[] fields = expression.Split(" ".ToCharArray());
-            if (fields.Length > 6)
+            if (fields.Length > 6 && int.TryParse(fields[4], out _))
             {
                 try
                 {
                     int month = int.Parse(fields[4]);
-                    // When a year field is present, the day-of-week is derived from the concrete
-                    // date instead of read from field 5. A field 5 of "?" would otherwise fail to
-                    // parse.
+                    // When the year field comes with a numeric month, the day-of-week is derived
+                    // from the concrete date instead of read from field 5. A field 5 of "?" would
+                    // otherwise fail to parse. A wildcard month and year keep field 5.
                     result = (((int)DateTime.ParseExact(fields[4] + "/" + fields[3] + "/" + fields[6], "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture).DayOfWeek) + 1).ToString();  // 1 -> Be ware that for CronDay starts from 1 (sunday) and for c# Sunday is 0
                     isWeekly = true;
                 }
@@ -1286,6 +1289,17 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 // Only one day of overflow is handled. This holds as long as the random offset
                 // plus the original minute stays below 24 hours.
                 newHourValue = newHourValue - 24;
+
+                // A recurring schedule's wildcard date keeps its wildcards, and a numeric day of
+                // the week moves to the next day (7, Saturday, to 1, Sunday).
+                if (!int.TryParse(cronFields[3], out _))
+                {
+                    if (int.TryParse(cronFields[5], out int dayOfWeek))
+                    {
+                        cronFields[5] = (dayOfWeek % 7 + 1).ToString();
+                    }
+                    return newHourValue;
+                }
 
                 // The format here is day/month/year, while ExecuteWeeklyScheduledToday parses
                 // month/day/year. Each matches the order in which its fields are joined, so the

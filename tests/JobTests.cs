@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Quartz;
 using Torritix.Client.Framework.Common;
 using Torritix.Remediation.Agent.Common.DataModels;
@@ -93,7 +94,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         }
 
         [Fact]
-        public void RuleRun_DownloadsRunsRecordsAndDeletesTheScript()
+        public async Task RuleRun_DownloadsRunsRecordsAndDeletesTheScript_AndRefusesASecondRunToday()
         {
             using (var host = new PluginHost())
             {
@@ -106,6 +107,10 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 Assert.Contains("script download Id=Script1 -> 200", host.ServerOutput);
                 Assert.Contains("RuleStatus to RulePassed", host.Log);
                 Assert.Equal(DateTime.Now.ToShortDateString(), host.Row(1).LastExecutedTime);
+
+                // The first run's date stays in the job's data.
+                await host.Scheduler.TriggerJob(new JobKey("PowerShellJob1", "group1"));
+                PluginHost.WaitFor(() => host.Log.Contains("duplicate execution of daily job"));
             }
         }
 
@@ -137,7 +142,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Policy(PluginHost.FiveMinutePolicy);
                 host.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today);
                 host.Rules(PluginHost.Rule(1, PluginHost.Midnight));
-                Assert.False(host.CatchUpPlanned(1));
+                Assert.Null(host.CatchUp(1));
 
                 host.Plugin.ReceivePowerStateNotification(PowerStateNotificationType.Suspending);
                 Assert.All(host.Triggers(1), t => Assert.Equal(TriggerState.Paused, host.Scheduler.GetTriggerState(t.Key).Result));
@@ -146,7 +151,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Seed(1, RemediationRuleStatus.RulePassed, DateTime.Today.AddDays(-1));
                 host.Plugin.ReceivePowerStateNotification(PowerStateNotificationType.Resuming);
 
-                Assert.True(host.CatchUpPlanned(1));
+                Assert.NotNull(host.CatchUp(1));
                 Assert.All(host.Triggers(1), t => Assert.Equal(TriggerState.Normal, host.Scheduler.GetTriggerState(t.Key).Result));
             }
         }
@@ -167,15 +172,23 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         }
 
         [Fact]
-        public void Stop_ShutsTheSchedulerDown()
+        public void Stop_WaitsForTheRunningRuleThenShutsTheSchedulerDown_EvenBeforeStartup()
         {
+            using (var unstarted = new PluginHost(start: false))
+            {
+                unstarted.Plugin.OnStopPlugin();
+            }
+
             using (var host = new PluginHost())
             {
-                host.Rules(PluginHost.Rule(1, PluginHost.LateEvening));
+                host.Script("Script1", "Start-Sleep -Seconds 3; exit 0");
+                host.Rules(PluginHost.Rule(1, PluginHost.Midnight));
+                PluginHost.WaitFor(() => host.Log.Contains("start of PowerShell quartz job execution"));
 
                 host.Stop();
 
-                PluginHost.WaitFor(() => host.Scheduler.IsShutdown);
+                Assert.True(host.Scheduler.IsShutdown);
+                Assert.Equal(DateTime.Now.ToShortDateString(), host.Row(1).LastExecutedTime);
                 Assert.Contains("Stopped.", host.Log);
             }
         }

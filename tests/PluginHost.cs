@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Quartz;
 using Quartz.Impl;
@@ -89,9 +90,6 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         {
             _running = false;
             Plugin.OnStopPlugin();
-            // The plugin does not wait for the shutdown; the next plugin of this process must not
-            // get the scheduler that is still shutting down.
-            WaitFor(() => new StdSchedulerFactory().GetAllSchedulers().Result.Count == 0);
         }
 
         public void Rules(params RemediationRule[] rules) => Plugin.OnNewRulesReceived(rules.ToList()).Wait();
@@ -132,10 +130,21 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
         public IReadOnlyCollection<ITrigger> Triggers(int ruleId) => Scheduler.GetTriggersOfJob(new JobKey($"PowerShellJob{ruleId}", "group1")).Result;
 
         /// <summary>
-        /// Whether a randomized catch-up run was planned for the rule. Its trigger itself is not
-        /// looked for: Quartz refuses it when the random offset is 0 and its time already gone.
+        /// The time of the randomized catch-up run planned for the rule, from the plugin's log; null
+        /// when none was planned.
         /// </summary>
-        public bool CatchUpPlanned(int ruleId) => Log.Contains($"group1.PowerShellJob{ruleId} has been scheduled to run based on expression");
+        public DateTime? CatchUp(int ruleId)
+        {
+            var planned = Regex.Match(Log, $@"group1\.PowerShellJob{ruleId} has been scheduled to run based on expression: (\S+(?: \S+){{6}})");
+            return planned.Success ? Time(planned.Groups[1].Value) : null;
+        }
+
+        /// <summary>The time of a cron expression with a numeric minute, hour, day, month and year.</summary>
+        public static DateTime Time(string expression)
+        {
+            var fields = expression.Split(' ').Select(f => int.TryParse(f, out var n) ? n : 0).ToArray();
+            return new DateTime(fields[6], fields[4], fields[3], fields[2], fields[1], 0);
+        }
 
         public static void WaitFor(Func<bool> condition, int seconds = 60)
         {

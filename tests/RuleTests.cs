@@ -21,25 +21,25 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
     public class RuleTests
     {
         [Fact]
-        public void Randomization_CarriesMinutesAndHoursIntoTheNextDate_AndAWildcardDateOverflowLeavesOnlyThatJobUnscheduled()
+        public void Randomization_CarriesMinutesAndHoursIntoTheNextDate_OrTheNextDayOfTheWeek()
         {
             using (var host = new PluginHost())
             {
+                const string saturdayLate = "0 59 23 ? * 7";
                 host.Policy("{\"enabled\": true, \"RandomizeIntervalMinutes\": 1440}");
                 var planned = DateTime.Today.AddDays(5).AddHours(23).AddMinutes(59);
 
-                host.Rules(PluginHost.Rule(1, PluginHost.Once(planned), Occurrence.Once, Frequency.None), PluginHost.Rule(2, PluginHost.LateEvening));
+                host.Rules(PluginHost.Rule(1, PluginHost.Once(planned), Occurrence.Once, Frequency.None), PluginHost.Rule(2, PluginHost.LateEvening), PluginHost.Rule(3, saturdayLate, frequency: Frequency.Weekly));
 
-                var fields = host.Job(1).JobDataMap.GetString("Schedule").Split(' ').Select(f => int.TryParse(f, out var n) ? n : 0).ToArray();
-                var randomized = new DateTime(fields[6], fields[4], fields[3], fields[2], fields[1], 0);
-                Assert.InRange((randomized - planned).TotalMinutes, 0, 1440);
-                // Only a random offset of 0 keeps the wildcard rule within its day.
-                Assert.True(host.Job(2) == null || host.Job(2).JobDataMap.GetString("Schedule") == PluginHost.LateEvening);
+                Assert.InRange((PluginHost.Time(host.Job(1).JobDataMap.GetString("Schedule")) - planned).TotalMinutes, 0, 1440);
+                Assert.Equal(new[] { "*", "*", "?" }, host.Job(2).JobDataMap.GetString("Schedule").Split(' ')[3..]);
+                var weekly = host.Job(3).JobDataMap.GetString("Schedule");
+                Assert.Equal(weekly == saturdayLate ? "7" : "1", weekly.Split(' ')[5]);
             }
         }
 
         [Fact]
-        public void MissedDailyAndWeeklyRuns_GetACatchUpUnlessAlreadyExecutedThisDayOrWeek()
+        public void MissedDailyAndWeeklyRuns_GetACatchUpAheadUnlessAlreadyExecutedThisDayOrWeek()
         {
             using (var host = new PluginHost())
             {
@@ -51,17 +51,23 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
                 host.Seed(4, RemediationRuleStatus.RuleNotRun, DateTime.Today);
                 host.Seed(5, RemediationRuleStatus.RuleNotifiedToServer, DateTime.Today);
                 host.Seed(6, RemediationRuleStatus.RuleFailedIncidentCreated, DateTime.Today.AddDays(-7));
+                var received = DateTime.Now;
 
-                host.Rules(
+                // Rules 9 to 28 make a random offset of 0 all but certain.
+                host.Rules(new[]
+                {
                     PluginHost.Rule(1, PluginHost.Midnight),
                     PluginHost.Rule(2, PluginHost.Midnight),
                     PluginHost.Rule(3, PluginHost.Midnight),
                     PluginHost.Rule(4, PluginHost.Midnight),
                     PluginHost.Rule(5, weeklyToday, frequency: Frequency.Weekly),
                     PluginHost.Rule(6, weeklyToday, frequency: Frequency.Weekly),
-                    PluginHost.Rule(7, $"0 0 0 ? * {today % 7 + 1}", frequency: Frequency.Weekly));
+                    PluginHost.Rule(7, $"0 0 0 ? * {today % 7 + 1}", frequency: Frequency.Weekly),
+                    PluginHost.Rule(8, weeklyToday + " *", frequency: Frequency.Weekly)
+                }.Concat(Enumerable.Range(9, 20).Select(id => PluginHost.Rule(id, PluginHost.Midnight))).ToArray());
 
-                Assert.Equal(new[] { 1, 3, 4, 6 }, Enumerable.Range(1, 7).Where(host.CatchUpPlanned));
+                // Each catch-up lies ahead, even with a random offset of 0.
+                Assert.Equal(new[] { 1, 3, 4, 6 }.Concat(Enumerable.Range(8, 21)), Enumerable.Range(1, 28).Where(id => host.CatchUp(id) > received));
             }
         }
 
@@ -133,7 +139,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Tests
 
                 host.Rules(PluginHost.Rule(1, PluginHost.Midnight), PluginHost.Rule(2, PluginHost.Midnight));
 
-                PluginHost.WaitFor(() => host.Log.Contains("ScriptDownloadWorkUnit failed") && host.Log.Contains("ScriptDownloadWorkUnit aborted"));
+                PluginHost.WaitFor(() => host.Log.Contains("ScriptRunWorkUnit failed") && host.Log.Contains("ScriptRunWorkUnit aborted"));
                 Assert.Contains("Unable to download script from server for rule 1", host.Log);
                 Assert.All(host.Rows(), r => Assert.Equal(RemediationRuleStatus.RuleNotRun, r.RuleStatus));
             }

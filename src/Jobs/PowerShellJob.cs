@@ -32,6 +32,11 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
         }
 
         /// <summary>
+        /// Key of the job execution context's entry that holds the script run that the job waits for
+        /// </summary>
+        private const string ScriptRunKey = "ScriptRun";
+
+        /// <summary>
         /// PowerShellInvoker Dependency
         /// </summary>
         private IPowerShellInvoker _powerShellInvoker;
@@ -46,10 +51,14 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
         /// </summary>
         /// <param name="context">quartz job execution context</param>
         /// <returns>Task</returns>
-        public override Task Execute(IJobExecutionContext context)
+        public override async Task Execute(IJobExecutionContext context)
         {
+            // The script runs in the background once it is downloaded. The job ends with that run,
+            // so the job data that the run puts is persisted and its errors reach the scheduler.
+            var scriptRun = new TaskCompletionSource<Task>(TaskCreationOptions.RunContinuationsAsynchronously);
+            context.Put(ScriptRunKey, scriptRun);
             DownloadScript(context);
-            return Task.CompletedTask;
+            await await scriptRun.Task;
         }
 
         /// <summary>
@@ -59,7 +68,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
         /// <returns>Boolean. True if rule executed in current week</returns>
         private bool RuleExecutedInCurrentWeek(string lastExecutedInString)
         {
-            DateTime lastExecutedTime = DateTime.ParseExact(lastExecutedInString, CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.InvariantCulture);
+            DateTime lastExecutedTime = DateTime.ParseExact(lastExecutedInString, CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentCulture);
             var calendar = DateTimeFormatInfo.CurrentInfo.Calendar;
             var lastExecutedWeekFirstday = lastExecutedTime.Date.AddDays(-1 * (int)calendar.GetDayOfWeek(lastExecutedTime));
             var todayWeekFirstDay = DateTime.Now.Date.AddDays(-1 * (int)calendar.GetDayOfWeek(DateTime.Now));
@@ -76,6 +85,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             string ruleId = context.JobDetail.JobDataMap.Get("RuleId").ToString();
             string fileId = context.JobDetail.JobDataMap.Get("Text").ToString();
             string fileType = context.JobDetail.JobDataMap.Get("Type").ToString().ToLower() == "powershell" ? Common.Resources.PowerShellExtension : PowerShellJob.DefaultFileType;
+            var scriptRun = (TaskCompletionSource<Task>)context.Get(ScriptRunKey);
 
             // Generate full path for the download destination.
             Log.Info($"JobMonitor {nameof(DownloadScript)} - job with rule Id {ruleId} is about to start");
@@ -86,14 +96,14 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                 if (!FileUtility.Exists(filename))
                 {
                     ScriptDownloadWorkUnit workUnit = new ScriptDownloadWorkUnit(Log, _restAdapter, context.CancellationToken, ProcessScriptDownloadResult, context, ruleId, fileId, fileType);
-                    _scriptDownloadProcessor.AddWorkUnitToQueue(workUnit);
+                    _scriptDownloadProcessor.AddWorkUnitToQueue(new ScriptRunWorkUnit(workUnit, scriptRun));
                 }
                 else
                 {
-                    Task.Run(() =>
+                    scriptRun.TrySetResult(Task.Run(() =>
                     {
                         return ExecuteJobAsync(context, ruleId, fileId, fileType, context.CancellationToken);
-                    });
+                    }));
                 }
             }
             catch (OperationCanceledException e) when (e.CancellationToken == context.CancellationToken)
@@ -105,6 +115,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             {
                 Log.Error($"JobMonitor {nameof(DownloadScript)} - {e.Message}");
                 Log.Trace(e.ToString());
+                scriptRun.TrySetResult(Task.CompletedTask);
             }
         }
 
@@ -122,6 +133,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             string ruleId = null;
             string ruleType = null;
             int? exitCode = null;
+            bool scriptStarted = false;
 
             if (context == null)
             {
@@ -158,6 +170,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                     }
 
                     Log.Info($"{nameof(PowerShellJob)} {nameof(Execute)} {ruleId} - start of PowerShell quartz job execution");
+                    scriptStarted = true;
                     skillPayload.Add("Script", script);
 
                     jobServerResult = ((ISkillExecution)agent.FindPluginByType(typeof(ISkillExecution))).ExecuteSkillAsync(context.JobDetail.JobDataMap.Get("Type").ToString(), skillPayload, context.CancellationToken).GetAwaiter().GetResult();
@@ -205,9 +218,9 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             }
             finally
             {
-                // Updating the database with the results of the rule execution
+                // Updating the database with the results of the rule execution, when the script was run
                 RemediationRuleDBO remediationRuleDBO = GetRuleFromDB(Int32.Parse(ruleId));
-                if (remediationRuleDBO != null)
+                if (remediationRuleDBO != null && scriptStarted)
                 {
                     bool updateStatus = false;
                     remediationRuleDBO.LastExecutedTime = DateTime.Now.ToShortDateString();
@@ -229,7 +242,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                     string message = $"RuleStatus to {remediationRuleDBO.RuleStatus} and LastExecutedTime to {remediationRuleDBO.LastExecutedTime}";
                     LogUpdateStatus(Int32.Parse(ruleId), updateStatus, message);
                 }
-                else
+                else if (remediationRuleDBO == null)
                 {
                     Log.Info($"{nameof(PowerShellJob)} {nameof(Execute)} - No entry for Rule {ruleId} present in database");
                 }
@@ -253,6 +266,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             if (cancellationToken.IsCancellationRequested)
             {
                 Log.Warning($"ProcessScriptDownloadResult - Cancellation of processing has been requested. Aborting work unit processing...");
+                return;
             }
 
             byte[] scriptContentBytes = restResponse.RawBytes;
@@ -263,10 +277,10 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             {
                 FileUtility.WriteAllBytes(fileName, scriptContentBytes);
                 Log.Info($"JobMonitor {nameof(ProcessScriptDownloadResult)} - Download success for fileId::{fileId}. Script saved temporarily");
-                Task.Run(() =>
+                ((TaskCompletionSource<Task>)jobExecutionContext.Get(ScriptRunKey)).TrySetResult(Task.Run(() =>
                 {
                     return ExecuteJobAsync(jobExecutionContext, ruleId, fileId, fileType, cancellationToken);
-                });
+                }));
             }
             catch (Exception e)
             {
@@ -564,7 +578,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                 AssetId = _dcfStore.GetServiceTag(_agent, Log),
                 TriggerTimeInLocal = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
                 TriggerTimeInUTC = DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
-                ExecutionLength = context.JobRunTime.Seconds,
+                ExecutionLength = (int)context.JobRunTime.TotalSeconds,
                 OutputText = string.IsNullOrEmpty(powerShellResult.Log) ? null : powerShellResult.Log,
                 Status = powerShellResult.Status
             };
@@ -607,6 +621,42 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             }
             Log.Trace($"{nameof(LogUpdateStatus)} - Failed to update {message} for rule {ruleID} in database");
             return;
+        }
+
+        /// <summary>
+        /// Script download that ends the job's wait when it ends without starting the script run
+        /// </summary>
+        private sealed class ScriptRunWorkUnit : IWorkUnit
+        {
+            private readonly IWorkUnit _scriptDownload;
+            private readonly TaskCompletionSource<Task> _scriptRun;
+
+            /// <summary>
+            /// Wraps the script download of a job
+            /// </summary>
+            /// <param name="scriptDownload">script download work unit</param>
+            /// <param name="scriptRun">script run that the job waits for</param>
+            public ScriptRunWorkUnit(IWorkUnit scriptDownload, TaskCompletionSource<Task> scriptRun)
+            {
+                _scriptDownload = scriptDownload;
+                _scriptRun = scriptRun;
+            }
+
+            /// <summary>
+            /// Downloads the script; a failed download, or one whose script is not run, ends the job's wait
+            /// </summary>
+            /// <returns>Boolean. True if the download succeeded</returns>
+            public bool PerformProcessing()
+            {
+                try
+                {
+                    return _scriptDownload.PerformProcessing();
+                }
+                finally
+                {
+                    _scriptRun.TrySetResult(Task.CompletedTask);
+                }
+            }
         }
     }
 }
