@@ -413,18 +413,18 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
             }
 
             // The list is filled in place and returned. A null return means the scan threw.
-            var _powershellRulesMissed = new List<RemediationRule>();
+            var powershellRulesMissed = new List<RemediationRule>();
             var powerShellJobs = new List<JobData>();
 
-            _powershellRulesMissed = GetMissedRules(_powershellRulesMissed);
+            powershellRulesMissed = GetMissedRules(powershellRulesMissed);
 
-            if (_powershellRulesMissed == null || !_powershellRulesMissed.Any())
+            if (powershellRulesMissed == null || !powershellRulesMissed.Any())
             {
                 _log.Info($"RescheduleHibernateJobs - powershell rules missed list is empty.");
                 return;
             }
 
-            powerShellJobs = PowershellRulesToJobData(_powershellRulesMissed);
+            powerShellJobs = PowershellRulesToJobData(powershellRulesMissed);
 
             if (powerShellJobs == null || !powerShellJobs.Any())
             {
@@ -458,7 +458,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
             }
             // After re-creating the jobs, runs missed during sleep are fired or given a randomized
             // catch-up trigger.
-            HandleMissedRules(_powershellRulesMissed);
+            HandleMissedRules(powershellRulesMissed);
 
         }
 
@@ -507,7 +507,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
             return powerShellJobs;
         }
 
-            private List<RemediationRule> GetMissedRules(List<RemediationRule> _powershellRulesMissed)
+            private List<RemediationRule> GetMissedRules(List<RemediationRule> powershellRulesMissed)
         {
             try
             {
@@ -521,11 +521,11 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                         // jobs.
                         if ((!RuleAlreadyExecuted(rule.Rule.Id.ToString(), Occurrence.Once, Frequency.None) && ExecuteOnceScheduledPastDate(rule.RandomizedSchedule)) || (ExecuteOnceScheduledToday(rule.RandomizedSchedule) && RuleExecutionTimeAlreadyOver(rule.RandomizedSchedule)))
                         {
-                            var jobKey1 = new JobKey("PowerShellJob" + rule.Rule.Id.ToString(), QuartzGroup);
-                            if (_scheduler.CheckExists(jobKey1).GetAwaiter().GetResult())
+                            var jobKey = new JobKey("PowerShellJob" + rule.Rule.Id.ToString(), QuartzGroup);
+                            if (_scheduler.CheckExists(jobKey).GetAwaiter().GetResult())
                         {
                                 _log.Info($"{nameof(GetMissedRules)} - one time rule {rule.Rule.Id} missed running at allocated time, adding to missed rules list");
-                                _powershellRulesMissed.Add(rule);        
+                                powershellRulesMissed.Add(rule);        
                         }
                     }
                 }
@@ -534,7 +534,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                         if (!RuleAlreadyExecuted(rule.Rule.Id.ToString(), Occurrence.Recurring, Frequency.Daily) && RuleExecutionTimeAlreadyOver(rule.RandomizedSchedule))
                         {
                             _log.Info($"{nameof(GetMissedRules)} - daily rule {rule.Rule.Id} missed running at allocated time, adding to missed rules list");
-                            _powershellRulesMissed.Add(rule);
+                            powershellRulesMissed.Add(rule);
                     }
                 }
                     else if (rule.Schedule.Occurrence == Occurrence.Recurring && rule.Schedule.Frequency == Frequency.Weekly)
@@ -542,7 +542,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                         if (!RuleAlreadyExecuted(rule.Rule.Id.ToString(), Occurrence.Recurring, Frequency.Weekly) && ExecuteWeeklyScheduledToday(rule.RandomizedSchedule) && RuleExecutionTimeAlreadyOver(rule.RandomizedSchedule))
                         {
                             _log.Info($"{nameof(GetMissedRules)} - weekly rule {rule.Rule.Id} missed running at allocated time, adding to missed rules list");
-                            _powershellRulesMissed.Add(rule);
+                            powershellRulesMissed.Add(rule);
                         }
                     }
                     else
@@ -557,7 +557,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 return null;
             }
 
-            return _powershellRulesMissed;
+            return powershellRulesMissed;
         }
 
         private async Task ScheduleJobs(List<JobData> powerShellJobs)
@@ -848,7 +848,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 // A second trigger with its own "triggerNew" identity is attached to the existing
                 // job, so the regular trigger keeps its schedule. DoNothing skips firing if this
                 // single time is already gone.
-                var trigger1 = TriggerBuilder.Create()
+                var trigger = TriggerBuilder.Create()
                 .ForJob(jobKey)
                 .WithIdentity("triggerNew" + powerShellRule.Rule.Id.ToString(), QuartzGroup)
                 .WithCronSchedule(cronExpressionRandomized, x =>
@@ -857,7 +857,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 })
                 .StartNow()
                 .Build();
-                _scheduler.ScheduleJob(trigger1);
+                _scheduler.ScheduleJob(trigger);
             }
 
             catch

@@ -128,10 +128,10 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
         public Task ExecuteScript(IAgent agent, IJobExecutionContext context)
         {
             Dictionary<string, object> skillPayload = new Dictionary<string, object>();
-            Dictionary<string, object> jobServerResult = new Dictionary<string, object>();
+            Dictionary<string, object> skillResult = new Dictionary<string, object>();
 
             string ruleId = null;
-            string ruleType = null;
+            string problemType = null;
             int? exitCode = null;
             bool scriptStarted = false;
 
@@ -145,14 +145,14 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             {
                 string script = context.JobDetail.JobDataMap.Get("Text") != null ? context.JobDetail.JobDataMap.Get("Text").ToString() : string.Empty;
                 ruleId = context.JobDetail.JobDataMap.Get("RuleId") != null ? context.JobDetail.JobDataMap.Get("RuleId").ToString() : string.Empty;
-                ruleType = context.JobDetail.JobDataMap.Get("ProblemType") != null ? context.JobDetail.JobDataMap.Get("ProblemType").ToString() : string.Empty;
+                problemType = context.JobDetail.JobDataMap.Get("ProblemType") != null ? context.JobDetail.JobDataMap.Get("ProblemType").ToString() : string.Empty;
 
                 string lastExecutedInString = context.JobDetail.JobDataMap.Get("LastExecutedTime") != null ? context.JobDetail.JobDataMap.Get("LastExecutedTime").ToString() : string.Empty;
                 string ruleOccurrenceType = context.JobDetail.JobDataMap.Get("Occurrence") != null ? context.JobDetail.JobDataMap.Get("Occurrence").ToString() : string.Empty;
                 string ruleOccurrenceFrequency = context.JobDetail.JobDataMap.Get("Frequency") != null ? context.JobDetail.JobDataMap.Get("Frequency").ToString() : string.Empty;
-                bool skipExecution = context.JobDetail.JobDataMap.Get("Continue") != null ? (bool)context.JobDetail.JobDataMap.Get("Continue") : true;
+                bool continueExecution = context.JobDetail.JobDataMap.Get("Continue") != null ? (bool)context.JobDetail.JobDataMap.Get("Continue") : true;
 
-                if (skipExecution)
+                if (continueExecution)
                 {
                     if (!string.IsNullOrWhiteSpace(lastExecutedInString))
                     {
@@ -173,15 +173,15 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                     scriptStarted = true;
                     skillPayload.Add("Script", script);
 
-                    jobServerResult = ((ISkillExecution)agent.FindPluginByType(typeof(ISkillExecution))).ExecuteSkillAsync(context.JobDetail.JobDataMap.Get("Type").ToString(), skillPayload, context.CancellationToken).GetAwaiter().GetResult();
+                    skillResult = ((ISkillExecution)agent.FindPluginByType(typeof(ISkillExecution))).ExecuteSkillAsync(context.JobDetail.JobDataMap.Get("Type").ToString(), skillPayload, context.CancellationToken).GetAwaiter().GetResult();
 
-                    exitCode = (int?)jobServerResult?["ExitCode"];
+                    exitCode = (int?)skillResult?["ExitCode"];
 
                     PowerShellResult powerShellResult = new PowerShellResult
                     {
                         RuleId = ruleId,
-                        ProblemType = ruleType,
-                        Log = jobServerResult == null ? null : jobServerResult["Log"].ToString(),
+                        ProblemType = problemType,
+                        Log = skillResult == null ? null : skillResult["Log"].ToString(),
                         ExitCode = exitCode,
                         Status = string.IsNullOrEmpty(exitCode.ToString()) ? ScriptExecutionStatus.Unknown : !exitCode.HasValue || exitCode == 0 ? ScriptExecutionStatus.Success : ScriptExecutionStatus.Failure,
                     };
@@ -207,7 +207,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                 PowerShellResult powerShellResult = new PowerShellResult
                 {
                     RuleId = ruleId,
-                    ProblemType = ruleType,
+                    ProblemType = problemType,
                     Log = "Exception occurred while executing a powershell job: " + e.Message,
                     ExitCode = null,
                     Status = ScriptExecutionStatus.Unknown,
