@@ -307,8 +307,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 // Saving comes first, because PrepareScheduleJob and RuleAlreadyExecuted read each
                 // rule's row from the database.
                 SaveRulesToDB(remediationRules);
-                var powerShellJobs = new List<JobData>();
-                powerShellJobs = PowershellRulesToJobData(_powershellRules);
+                var powerShellJobs = PowershellRulesToJobData(_powershellRules);
 
                 // All jobs in the group are removed before the new set is scheduled, so rules
                 // dropped by the server stop running. The scheduler listener is removed too,
@@ -414,7 +413,6 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
 
             // The list is filled in place and returned. A null return means the scan threw.
             var powershellRulesMissed = new List<RemediationRule>();
-            var powerShellJobs = new List<JobData>();
 
             powershellRulesMissed = GetMissedRules(powershellRulesMissed);
 
@@ -424,7 +422,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification
                 return;
             }
 
-            powerShellJobs = PowershellRulesToJobData(powershellRulesMissed);
+            var powerShellJobs = PowershellRulesToJobData(powershellRulesMissed);
 
             if (powerShellJobs == null || !powerShellJobs.Any())
             {

@@ -73,7 +73,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             var lastExecutedWeekFirstday = lastExecutedTime.Date.AddDays(-1 * (int)calendar.GetDayOfWeek(lastExecutedTime));
             var todayWeekFirstDay = DateTime.Now.Date.AddDays(-1 * (int)calendar.GetDayOfWeek(DateTime.Now));
 
-            return lastExecutedWeekFirstday == todayWeekFirstDay ? true : false;
+            return lastExecutedWeekFirstday == todayWeekFirstDay;
         }
 
         /// <summary>
@@ -128,7 +128,6 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
         public Task ExecuteScript(IAgent agent, IJobExecutionContext context)
         {
             Dictionary<string, object> skillPayload = new Dictionary<string, object>();
-            Dictionary<string, object> skillResult = new Dictionary<string, object>();
 
             string ruleId = null;
             string problemType = null;
@@ -173,7 +172,7 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
                     scriptStarted = true;
                     skillPayload.Add("Script", script);
 
-                    skillResult = ((ISkillExecution)agent.FindPluginByType(typeof(ISkillExecution))).ExecuteSkillAsync(context.JobDetail.JobDataMap.Get("Type").ToString(), skillPayload, context.CancellationToken).GetAwaiter().GetResult();
+                    var skillResult = ((ISkillExecution)agent.FindPluginByType(typeof(ISkillExecution))).ExecuteSkillAsync(context.JobDetail.JobDataMap.Get("Type").ToString(), skillPayload, context.CancellationToken).GetAwaiter().GetResult();
 
                     exitCode = (int?)skillResult?["ExitCode"];
 
@@ -270,9 +269,8 @@ namespace Torritix.Remediation.Agent.Plugin.ProblemIdentification.Jobs
             }
 
             byte[] scriptContentBytes = restResponse.RawBytes;
-            string scriptPath = PowerShellFolderPath;
 
-            string fileName = FileUtility.GenerateFilename(scriptPath, fileId, fileType);
+            string fileName = FileUtility.GenerateFilename(PowerShellFolderPath, fileId, fileType);
             try
             {
                 FileUtility.WriteAllBytes(fileName, scriptContentBytes);
